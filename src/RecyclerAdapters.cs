@@ -45,7 +45,7 @@ namespace JalleRix.EpicLootSalvageRecycler
             if (tuple.GetGenericArguments()[0] != typeof(ItemDrop) || tuple.GetGenericArguments()[1] != typeof(int)) throw new InvalidOperationException("Recycler payout shape changed");
             // Finish is a finalizer, so the saved frame is restored even when the guard skips the
             // original or the original throws.
-            harmony.Patch(yield, Hook(tuples ? "MidgardGuard" : "SenealGuard"), null, null, Hook("Finish"), null);
+            harmony.Patch(yield, Hook(tuples ? "MidgardGuard" : "SenealGuard"), null, null, Hook("Finish"));
             harmony.Patch(gainsMethod, Hook(tuples ? "MidgardYield" : "SenealGains"));
             log.LogInfo("Prepared equipment refund adapter: " + name + " " + version + ". Native eligibility/removal/delivery retained; non-decomposable and socketed inputs protected.");
         }

@@ -25,6 +25,13 @@ namespace JalleRix.EpicLootSalvageRecycler
         public object Products { get; internal set; }
     }
 
+    /// <summary>Distinct in-range augmented and tempered effect counts of a magic item.</summary>
+    public struct ModificationSummary
+    {
+        public int AugmentedEffects;
+        public int TemperedEffects;
+    }
+
     /// <summary>Reflective EpicLoot source adapter.</summary>
     public sealed class RefundEngine
     {
