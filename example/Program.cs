@@ -1,0 +1,55 @@
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using JalleRix.EpicLootSalvageRecycler;
+using UnityEngine;
+
+/// <summary>Plays the loader's part: builds the world, loads the plug-ins, then runs one command a line.</summary>
+public static class Program
+{
+    public static void Main()
+    {
+        World.Build();
+        Host.Start();
+        Console.WriteLine("Commands: give, inv, set, tab, list, select, sacrifice, hover.");
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            string output = Commands.Run(line);
+            if (output.Length > 0) Console.WriteLine(output);
+        }
+        Host.Stop();
+    }
+}
+
+public static class Host
+{
+    static readonly List<GameObject> loaded = new List<GameObject>();
+    public static Plugin Plugin { get; private set; }
+
+    /// <summary>Registers each plug-in by GUID and adds it to a game object, so that its Awake runs.</summary>
+    public static void Start()
+    {
+        Plugin = Load<Plugin>();
+    }
+
+    static T Load<T>() where T : BaseUnityPlugin, new()
+    {
+        var meta = typeof(T).GetCustomAttribute<BepInPlugin>();
+        var info = new PluginInfo { Metadata = meta };
+        Chainloader.PluginInfos[meta.GUID] = info;
+        var holder = new GameObject(meta.Name);
+        loaded.Add(holder);
+        T plugin = holder.AddComponent<T>();
+        info.Instance = plugin;
+        return plugin;
+    }
+
+    /// <summary>Destroys the plug-ins, which runs their OnDestroy.</summary>
+    public static void Stop()
+    {
+        foreach (GameObject holder in loaded) UnityEngine.Object.Destroy(holder);
+        loaded.Clear();
+        Chainloader.PluginInfos.Clear();
+    }
+}
