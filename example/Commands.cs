@@ -25,6 +25,12 @@ public static class Commands
                 case "list": return "sacrifice list:" + string.Concat(EnchantingUIController.GetSacrificeItems().Select(row => "\n" + Describe(row.Item)));
                 case "select": return Select(words.Skip(1));
                 case "sacrifice": return Changes(World.Ui.SacrificeItems);
+                case "enchant": return Service(words, item => EnchantingUIController.Enchant(item, Enum.Parse<ItemRarity>(Word(words, 2), true)));
+                case "augment": return Service(words, item => EnchantingUIController.Augment(item, Effect(words)));
+                case "identify": return Service(words, EnchantingUIController.Identify);
+                case "rune": return Service(words, item => EnchantingUIController.Rune(item, Effect(words)));
+                case "temper": return Service(words, item => EnchantingUIController.Temper(item, Effect(words)));
+                case "disenchant": return Service(words, EnchantingUIController.Disenchant);
                 case "hover": { ItemDrop.ItemData item = Slot(Word(words, 1)); return ItemDrop.ItemData.GetTooltip(item, item.m_quality, false); }
                 default: return "Unknown command: " + words[0];
             }
@@ -42,6 +48,17 @@ public static class Commands
     {
         int slot = int.Parse(text, CultureInfo.InvariantCulture);
         return slot >= 1 && slot <= Inventory.GetAllItems().Count ? Inventory.GetAllItems()[slot - 1] : throw new ArgumentException("no slot " + slot);
+    }
+
+    static int Effect(string[] words) => int.Parse(Word(words, 2), CultureInfo.InvariantCulture);
+
+    /// <summary>Runs an enchanting service on the item in the slot: what came of it, the item, and what it charged and gave.</summary>
+    static string Service(string[] words, Func<ItemDrop.ItemData, string> service)
+    {
+        ItemDrop.ItemData item = Slot(Word(words, 1));
+        string outcome = "";
+        string changes = Changes(() => outcome = service(item), "charged");
+        return outcome + "\n" + Describe(item) + "\n" + changes;
     }
 
     static string Name(ItemDrop.ItemData item) => Localization.instance.Localize(item.m_shared.m_name);
@@ -138,14 +155,14 @@ public static class Commands
     }
 
     /// <summary>Runs an action and says what left the inventory and what came in.</summary>
-    static string Changes(Action action)
+    static string Changes(Action action, string removedLabel = "removed")
     {
         Dictionary<string, int> before = Counts();
         action();
         Dictionary<string, int> after = Counts();
         string Delta(Func<int, int, int> diff) => string.Join(", ", before.Keys.Union(after.Keys).Select(n => (n, d: diff(before.GetValueOrDefault(n), after.GetValueOrDefault(n)))).Where(x => x.d > 0).Select(x => x.d + " x " + x.n));
         string removed = Delta((b, a) => b - a), given = Delta((b, a) => a - b);
-        return removed.Length == 0 && given.Length == 0 ? "nothing changed" : "removed: " + (removed.Length > 0 ? removed : "nothing") + "\ngiven: " + (given.Length > 0 ? given : "nothing");
+        return removed.Length == 0 && given.Length == 0 ? "nothing changed" : removedLabel + ": " + (removed.Length > 0 ? removed : "nothing") + "\ngiven: " + (given.Length > 0 ? given : "nothing");
     }
 
     static Dictionary<string, int> Counts() => Inventory.GetAllItems().GroupBy(Name).ToDictionary(g => g.Key, g => g.Sum(i => i.m_stack));

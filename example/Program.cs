@@ -11,7 +11,7 @@ public static class Program
     {
         World.Build();
         Host.Start();
-        Console.WriteLine("Commands: give, inv, set, tab, list, select, sacrifice, hover.");
+        Console.WriteLine("Commands: give, inv, set, tab, list, select, sacrifice, hover, enchant, augment, identify, rune, temper, disenchant.");
         string line;
         while ((line = Console.ReadLine()) != null)
         {

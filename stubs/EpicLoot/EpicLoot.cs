@@ -169,6 +169,87 @@ namespace EpicLoot.CraftingV2
             return products.Select(product => Row(product.Item, product.Amount * times)).ToList();
         }
 
+        public static string Enchant(ItemDrop.ItemData item, ItemRarity rarity)
+        {
+            if (item.IsMagic()) return "already magic";
+            List<ItemAmountConfig> cost = EnchantCostsHelper.GetEnchantCost(item, rarity);
+            if (cost == null) return "no enchant recipe for " + rarity;
+            string missing = Pay(Costs(cost));
+            if (missing != null) return missing;
+            item.SetMagicItem(new MagicItem { Rarity = rarity, Effects = Enumerable.Range(1, (int)rarity + 2).Select(i => "effect " + i).ToList() });
+            return "enchanted " + rarity;
+        }
+
+        /// <summary>Rerolls one effect; augmenting one more effect than before adds the re-augment fee.</summary>
+        public static string Augment(ItemDrop.ItemData item, int effect)
+        {
+            MagicItem magic = Identified(item, effect);
+            if (magic == null) return "no such effect";
+            var costs = Costs(EnchantCostsHelper.GetAugmentCost(item));
+            ItemAmountConfig fee = magic.AugmentedEffectIndices.Contains(effect) ? null : EnchantCostsHelper.GetReAugmentCost(item);
+            if (fee != null) costs.Add((fee.Item, fee.Amount));
+            string missing = Pay(costs);
+            if (missing != null) return missing;
+            magic.Effects[effect] = "rerolled effect " + Roll.Next(1, 100);
+            if (!magic.AugmentedEffectIndices.Contains(effect)) magic.AugmentedEffectIndices.Add(effect);
+            return "augmented effect " + effect;
+        }
+
+        public static string Identify(ItemDrop.ItemData item)
+        {
+            if (!item.IsUnidentified()) return "nothing to identify";
+            string missing = Pay(Costs(EnchantCostsHelper.GetIdentifyCosts(item)));
+            if (missing != null) return missing;
+            item.GetMagicItem().Unidentified = false;
+            return "identified";
+        }
+
+        /// <summary>Takes one effect off the item; the marks of later effects move down with them.</summary>
+        public static string Rune(ItemDrop.ItemData item, int effect)
+        {
+            MagicItem magic = Identified(item, effect);
+            if (magic == null) return "no such effect";
+            string missing = Pay(Costs(EnchantCostsHelper.GetRuneCost(item)));
+            if (missing != null) return missing;
+            magic.Effects.RemoveAt(effect);
+            List<int> Without(List<int> marks) => marks.Where(i => i != effect).Select(i => i > effect ? i - 1 : i).ToList();
+            magic.AugmentedEffectIndices = Without(magic.AugmentedEffectIndices);
+            magic.TemperedEffectIndices = Without(magic.TemperedEffectIndices);
+            return "extracted effect " + effect;
+        }
+
+        public static string Temper(ItemDrop.ItemData item, int effect)
+        {
+            MagicItem magic = Identified(item, effect);
+            if (magic == null) return "no such effect";
+            string missing = Pay((TemperMan.GetRequirements(magic.Rarity) ?? new List<TemperRequirement>()).Select(r => (r.prefab, r.amount)));
+            if (missing != null) return missing;
+            var temper = new TemperData { _tempItem = item, selectedValues = new List<int> { effect } };
+            float chance = temper.CalculateProbability();
+            temper.RollOutcome();
+            if (!temper.success) return "temper failed at " + chance * 100 + "% chance";
+            if (!magic.TemperedEffectIndices.Contains(effect)) magic.TemperedEffectIndices.Add(effect);
+            return "tempered effect " + effect + " at " + chance * 100 + "% chance";
+        }
+
+        /// <summary>Gives the rows that DisenchantItem returns.</summary>
+        public static string Disenchant(ItemDrop.ItemData item)
+        {
+            if (!item.CanBeDisenchanted()) return "cannot be disenchanted";
+            List<InventoryItemListElement> rows = DisenchantItem(item, out bool bonus);
+            if (rows == null) return "missing the disenchant fee";
+            foreach (InventoryItemListElement row in rows) Player.m_localPlayer.GetInventory().AddItem(row.Item);
+            return bonus ? "disenchanted with bonus" : "disenchanted";
+        }
+
+        static MagicItem Identified(ItemDrop.ItemData item, int effect)
+        {
+            MagicItem magic = item.GetMagicItem();
+            return magic != null && !magic.Unidentified && effect >= 0 && effect < magic.Effects.Count ? magic : null;
+        }
+
+        static List<(string Prefab, int Amount)> Costs(List<ItemAmountConfig> costs) => (costs ?? new List<ItemAmountConfig>()).Select(c => (c.Item, c.Amount)).ToList();
+
         /// <summary>Takes every cost from the player's inventory, or nothing and says what is missing.</summary>
         internal static string Pay(IEnumerable<(string Prefab, int Amount)> costs)
         {
