@@ -31,6 +31,7 @@ public static class Commands
                 case "rune": return Service(words, item => EnchantingUIController.Rune(item, Effect(words)));
                 case "temper": return Service(words, item => EnchantingUIController.Temper(item, Effect(words)));
                 case "disenchant": return Service(words, EnchantingUIController.Disenchant);
+                case "recycle": return Recycle(Word(words, 1), Slot(Word(words, 2)));
                 case "hover": { ItemDrop.ItemData item = Slot(Word(words, 1)); return ItemDrop.ItemData.GetTooltip(item, item.m_quality, false); }
                 default: return "Unknown command: " + words[0];
             }
@@ -48,6 +49,18 @@ public static class Commands
     {
         int slot = int.Parse(text, CultureInfo.InvariantCulture);
         return slot >= 1 && slot <= Inventory.GetAllItems().Count ? Inventory.GetAllItems()[slot - 1] : throw new ArgumentException("no slot " + slot);
+    }
+
+    /// <summary>The share of a recipe that the recyclers give back natively.</summary>
+    const float RecycleShare = 0.5f;
+
+    static string Recycle(string recycler, ItemDrop.ItemData item)
+    {
+        Action run = recycler == "trash" ? () => MidgardPlus.Content.TrashAndRecycle.Recycle(Player.m_localPlayer, item, RecycleShare)
+            : recycler == "native" ? () => SeneaLUI.Recycle.NativeRecycler.Take(Player.m_localPlayer, item, RecycleShare)
+            : throw new ArgumentException("no recycler " + recycler);
+        string changes = Changes(run);
+        return Inventory.GetAllItems().Contains(item) ? "the item stayed\n" + changes : changes;
     }
 
     static int Effect(string[] words) => int.Parse(Word(words, 2), CultureInfo.InvariantCulture);

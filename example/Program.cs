@@ -11,7 +11,7 @@ public static class Program
     {
         World.Build();
         Host.Start();
-        Console.WriteLine("Commands: give, inv, set, tab, list, select, sacrifice, hover, enchant, augment, identify, rune, temper, disenchant.");
+        Console.WriteLine("Commands: give, inv, set, tab, list, select, sacrifice, hover, enchant, augment, identify, rune, temper, disenchant, recycle.");
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -27,9 +27,14 @@ public static class Host
     static readonly List<GameObject> loaded = new List<GameObject>();
     public static Plugin Plugin { get; private set; }
 
-    /// <summary>Registers each plug-in by GUID and adds it to a game object, so that its Awake runs.</summary>
+    /// <summary>
+    /// Registers each plug-in by GUID and adds it to a game object, so that its Awake runs; the
+    /// recyclers come first, as the loader loads every plug-in assembly before this one starts.
+    /// </summary>
     public static void Start()
     {
+        Load<MidgardPlus.MidgardPlusPlugin>();
+        Load<SeneaLUI.SeneaLUIPlugin>();
         Plugin = Load<Plugin>();
     }
 

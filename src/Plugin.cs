@@ -103,6 +103,7 @@ namespace JalleRix.EpicLootSalvageRecycler
                 var tip = inv.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(m => m.IsStatic && m.Name == "GetTooltip" && m.ReturnType == typeof(string) && m.GetParameters().Length > 0 && m.GetParameters()[0].ParameterType == inv);
                 if (tip != null) Patch(tip, null, "TooltipPostfix");
                 else Logger.LogWarning("Hover tooltip hook unavailable; use the normal selected-item returns preview.");
+                RecyclerAdapters.Install(harmony, Logger);
                 Logger.LogInfo("SalvageRecycler enabled. Craft cost + quality steps + current-rarity enchant cost + configured modification credits. Material multiplier: " + refundMultiplier.Value + ". Double-yield disabled for refund batches.");
                 Logger.LogInfo("Local enchanting: guaranteed temper=" + guaranteedTemper.Value + "; cost percentages enchant/augment/temper/identify/disenchant/rune=" + enchantPercent.Value + "/" + augmentPercent.Value + "/" + temperPercent.Value + "/" + identifyPercent.Value + "/" + disenchantPercent.Value + "/" + runePercent.Value + ". No server installation required for this add-on.");
                 Logger.LogInfo("Local resource percentages material/gold/rune/shard/token=" + materialsPercent.Value + "/" + goldPercent.Value + "/" + runesPercent.Value + "/" + shardsPercent.Value + "/" + tokensPercent.Value + ".");
