@@ -20,9 +20,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public BepInDependency(string guid, string minimumVersion) { DependencyGUID = guid; MinimumVersion = new Version(minimumVersion); }
-        public string DependencyGUID { get; }
-        public Version MinimumVersion { get; }
+        public BepInDependency(string guid, string minimumVersion) { }
     }
 
     public sealed class PluginInfo
@@ -74,8 +72,7 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description; AcceptableValues = acceptableValues; }
-        public string Description { get; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { AcceptableValues = acceptableValues; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 
