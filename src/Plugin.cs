@@ -75,16 +75,16 @@ namespace JalleRix.EpicLootSalvageRecycler
             // behaviour.
             try
             {
-                Type epic = NeedType("EpicLoot.Crafting.EnchantCostsHelper"), inv = NeedType("ItemDrop+ItemData"), sui = NeedType("EpicLoot_UnityLib.SacrificeUI"), ctl = NeedType("EpicLoot.CraftingV2.EnchantingUIController"), tbl = NeedType("EpicLoot_UnityLib.EnchantingTable"), ext = NeedType("EpicLoot.ItemDataExtensions"), enc = NeedType("EpicLoot_UnityLib.EnchantingFeature");
+                Type helper = NeedType("EpicLoot.Crafting.EnchantCostsHelper"), inv = NeedType("ItemDrop+ItemData"), sui = NeedType("EpicLoot_UnityLib.SacrificeUI"), ctl = NeedType("EpicLoot.CraftingV2.EnchantingUIController"), tbl = NeedType("EpicLoot_UnityLib.EnchantingTable"), ext = NeedType("EpicLoot.ItemDataExtensions"), enc = NeedType("EpicLoot_UnityLib.EnchantingFeature");
                 itemType = inv;
                 elementType = NeedType("EpicLoot_UnityLib.IListElement");
-                engine = new RefundEngine(epic.Assembly, NeedType("ObjectDB"), inv, m => Logger.LogWarning(m), CurrentSettings);
+                engine = new RefundEngine(helper.Assembly, NeedType("ObjectDB"), inv, m => Logger.LogWarning(m), CurrentSettings);
                 magicItem = RefundEngine.RequireMethod(ext, "GetMagicItem", new[] { inv });
                 // Single throws when the overload is missing or ambiguous, which aborts the
                 // install through the catch below.
                 reclaimSockets = ctl.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                     .Single(m => m.Name == "ReclaimSockets" && m.GetParameters().Length == 1);
-                var products = RefundEngine.RequireMethod(epic, "GetSacrificeProducts", new[] { inv });
+                var products = RefundEngine.RequireMethod(helper, "GetSacrificeProducts", new[] { inv });
                 var sacrifice = RefundEngine.RequireMethod(sui, "SacrificeItems", Type.EmptyTypes);
                 var selection = RefundEngine.RequireMethod(sui, "OnSelectedItemsChanged", Type.EmptyTypes);
                 var feature = RefundEngine.RequireMethod(tbl, "GetFeatureCurrentValue", new[] { enc });
@@ -97,7 +97,7 @@ namespace JalleRix.EpicLootSalvageRecycler
                 Patch(legacyProducts, null, "PreviewSocketsPostfix");
                 Patch(list, "ListPrefix", null, "ListFinalizer");
                 Patch(RefundEngine.RequireMethod(sui, "OnEnable", Type.EmptyTypes), null, "UiEnabledPostfix");
-                InstallEnchantingHooks(epic, ctl);
+                InstallEnchantingHooks(helper, ctl);
                 Patch(ctl.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Single(m => m.Name == "DisenchantItem"), "DisenchantPrefix", "DisenchantPostfix", "DisenchantFinalizer");
                 // The tooltip hook is optional; without it the rest of the mod still installs.
                 var tip = inv.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(m => m.IsStatic && m.Name == "GetTooltip" && m.ReturnType == typeof(string) && m.GetParameters().Length > 0 && m.GetParameters()[0].ParameterType == inv);
@@ -182,7 +182,7 @@ namespace JalleRix.EpicLootSalvageRecycler
             // dropped.
             if (!Active) return; ResourceCosts res = CurrentResources(); var copy = (IList)Activator.CreateInstance(__result.GetType());
             foreach (object row in (IEnumerable)__result)
-            { object item = Reflect.Get(row, "Item"), prefab = Reflect.Get(item, "m_dropPrefab"); string name = prefab == null ? FindCostPrefab(item) : Convert.ToString(Reflect.Get(prefab, "name")); int a = CostPolicy.Scale(Convert.ToInt32(Reflect.Get(item, "m_stack")), disenchantPercent.Value, res.Percent(name)); if (a == 0) continue; object x = RefundEngine.RequireMethod(item.GetType(), "Clone", Type.EmptyTypes).Invoke(item, null); Reflect.Set(x, "m_stack", a); object ye = Activator.CreateInstance(row.GetType()); Reflect.Set(ye, "Item", x); copy.Add(ye); }
+            { object item = Reflect.Get(row, "Item"), prefab = Reflect.Get(item, "m_dropPrefab"); string name = prefab == null ? FindCostPrefab(item) : Convert.ToString(Reflect.Get(prefab, "name")); int amount = CostPolicy.Scale(Convert.ToInt32(Reflect.Get(item, "m_stack")), disenchantPercent.Value, res.Percent(name)); if (amount == 0) continue; object clone = RefundEngine.RequireMethod(item.GetType(), "Clone", Type.EmptyTypes).Invoke(item, null); Reflect.Set(clone, "m_stack", amount); object copyRow = Activator.CreateInstance(row.GetType()); Reflect.Set(copyRow, "Item", clone); copy.Add(copyRow); }
             __result = copy;
         }
         /// <summary>
@@ -311,7 +311,7 @@ namespace JalleRix.EpicLootSalvageRecycler
                 if (materials == null) { __result += "\n\n<color=#ffcc66>Full-refund sacrifice unavailable for this item.</color>"; return; }
                 var sb = new StringBuilder("\n\n<color=#ffcc66>Sacrifice returns (destroys this item)</color>");
                 foreach (object cost in (IEnumerable)materials) sb.Append("\n").Append(Reflect.Get(cost, "Amount")).Append(" × ").Append(MaterialName((string)Reflect.Get(cost, "Item")));
-                foreach (object socket in Sockets(item)) { object si = Reflect.Get(socket, "Item"), result = Reflect.Get(si, "m_shared"); sb.Append("\n").Append(Reflect.Get(si, "m_stack")).Append(" × ").Append(Localize((string)Reflect.Get(result, "m_name"))).Append(" (socket)"); }
+                foreach (object socket in Sockets(item)) { object si = Reflect.Get(socket, "Item"), shared = Reflect.Get(si, "m_shared"); sb.Append("\n").Append(Reflect.Get(si, "m_stack")).Append(" × ").Append(Localize((string)Reflect.Get(shared, "m_name"))).Append(" (socket)"); }
                 ModificationSummary marks = engine.GetModificationSummary(item);
                 sb.Append("\nRecorded effects: ").Append(marks.AugmentedEffects).Append(" augmented; ").Append(marks.TemperedEffects).Append(" tempered.");
                 RefundSettings s = CurrentSettings();
@@ -324,7 +324,7 @@ namespace JalleRix.EpicLootSalvageRecycler
         static string MaterialName(string prefabName)
         {
             Type db = NeedType("ObjectDB"); object inst = Reflect.GetStatic(db, "instance"); GameObject prefab = (GameObject)RefundEngine.RequireMethod(db, "GetItemPrefab", new[] { typeof(string) }).Invoke(inst, new object[] { prefabName });
-            object drop = prefab.GetComponent(NeedType("ItemDrop")), result = Reflect.Get(Reflect.Get(drop, "m_itemData"), "m_shared"); return Localize((string)Reflect.Get(result, "m_name"));
+            object drop = prefab.GetComponent(NeedType("ItemDrop")), shared = Reflect.Get(Reflect.Get(drop, "m_itemData"), "m_shared"); return Localize((string)Reflect.Get(shared, "m_name"));
         }
         static string Localize(string token) { Type t = NeedType("Localization"); object inst = Reflect.GetStatic(t, "instance"); return (string)RefundEngine.RequireMethod(t, "Localize", new[] { typeof(string) }).Invoke(inst, new object[] { token }); }
         /// <summary>

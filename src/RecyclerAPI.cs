@@ -17,7 +17,7 @@ namespace JalleRix.EpicLootSalvageRecycler
             if (!Plugin.Active || item == null || quantity < 1 || quantity > item.m_stack) return false;
             // Amounts are scaled by quantity with overflow checked, so 5 Iron at quantity 3 gives
             // 15. Any failure, a duplicate material name included, is reported and returns false.
-            try { RecyclingQuote q; if (!Plugin.Engine.TryQuote(item, out q)) return false; materials = new Dictionary<string,int>(StringComparer.Ordinal); foreach (object g in (IEnumerable)q.Products) materials.Add((string)Reflect.Get(g,"Item"), checked((int)Reflect.Get(g,"Amount")*quantity)); retainItem = q.RetainItem; return true; }
+            try { RecyclingQuote q; if (!Plugin.Engine.TryQuote(item, out q)) return false; materials = new Dictionary<string,int>(StringComparer.Ordinal); foreach (object product in (IEnumerable)q.Products) materials.Add((string)Reflect.Get(product,"Item"), checked((int)Reflect.Get(product,"Amount")*quantity)); retainItem = q.RetainItem; return true; }
             catch (Exception ex) { Plugin.Report("Recycle quote blocked", ex); return false; }
         }
         internal static bool IsProtected(ItemDrop.ItemData item)
@@ -43,6 +43,6 @@ namespace JalleRix.EpicLootSalvageRecycler
             ItemDrop.ItemData mat = prefab.GetComponent<ItemDrop>().m_itemData.Clone(); mat.m_dropPrefab = prefab; mat.m_stack = amount; AddItem(rows,mat);
         }
         internal static object EnchantmentRows(ItemDrop.ItemData item, int quantity)
-        { IList rows=NewRows(); foreach (object g in (IEnumerable)Plugin.Engine.CalculateEnchantments(item)) AddMaterial(rows,(string)Reflect.Get(g,"Item"),checked((int)Reflect.Get(g,"Amount")*quantity)); return rows; }
+        { IList rows=NewRows(); foreach (object product in (IEnumerable)Plugin.Engine.CalculateEnchantments(item)) AddMaterial(rows,(string)Reflect.Get(product,"Item"),checked((int)Reflect.Get(product,"Amount")*quantity)); return rows; }
     }
 }

@@ -36,7 +36,7 @@ namespace JalleRix.EpicLootSalvageRecycler
             // unpatched.
             if (attr.Version.ToString() != version) { log.LogWarning("Recycler adapter requires audited version " + version + ": " + name); return; }
             var methods = type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            MethodInfo yield = methods.Single(m => m.Name == action && m.GetParameters().Length == 3 && m.GetParameters()[0].ParameterType == typeof(Player));
+            MethodInfo actionMethod = methods.Single(m => m.Name == action && m.GetParameters().Length == 3 && m.GetParameters()[0].ParameterType == typeof(Player));
             MethodInfo gainsMethod = methods.Single(m => m.Name == gains && m.GetParameters().Length == 3);
             Type listType = tuples ? gainsMethod.ReturnType : gainsMethod.GetParameters()[2].ParameterType;
             Type tuple = listType.GetGenericArguments().Single();
@@ -45,7 +45,7 @@ namespace JalleRix.EpicLootSalvageRecycler
             if (tuple.GetGenericArguments()[0] != typeof(ItemDrop) || tuple.GetGenericArguments()[1] != typeof(int)) throw new InvalidOperationException("Recycler payout shape changed");
             // Finish is a finalizer, so the saved frame is restored even when the guard skips the
             // original or the original throws.
-            harmony.Patch(yield, Hook(tuples ? "MidgardGuard" : "SenealGuard"), null, null, Hook("Finish"));
+            harmony.Patch(actionMethod, Hook(tuples ? "MidgardGuard" : "SenealGuard"), null, null, Hook("Finish"));
             harmony.Patch(gainsMethod, Hook(tuples ? "MidgardYield" : "SenealGains"));
             log.LogInfo("Prepared equipment refund adapter: " + name + " " + version + ". Native eligibility/removal/delivery retained; non-decomposable and socketed inputs protected.");
         }

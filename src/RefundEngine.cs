@@ -113,10 +113,10 @@ namespace JalleRix.EpicLootSalvageRecycler
         {
             ModificationSummary summary=GetModificationSummary(item);
             if(summary.AugmentedEffects>0 && settings.RerollCreditsPerMarkedEffect>0) {
-                object config=Reflect.GetStatic(helperType,"Config"); string itemType=Reflect.Get(Reflect.Get(item,"m_shared"),"m_itemType").ToString(); object augment=null;
+                object config=Reflect.GetStatic(helperType,"Config"); string itemTypeName=Reflect.Get(Reflect.Get(item,"m_shared"),"m_itemType").ToString(); object augment=null;
                 // The first rarity match wins. An empty or missing type list matches every item
                 // type.
-                foreach(object candidate in (IEnumerable)Reflect.Get(config,"AugmentCosts")) { if(Convert.ToInt32(Reflect.Get(candidate,"Rarity"))!=Convert.ToInt32(tier)) continue; IEnumerable types=Reflect.Get(candidate,"ItemTypes") as IEnumerable; List<string> names=types==null?new List<string>():types.Cast<object>().Select(Convert.ToString).ToList(); if(names.Count==0||names.Contains(itemType)){augment=candidate;break;} }
+                foreach(object candidate in (IEnumerable)Reflect.Get(config,"AugmentCosts")) { if(Convert.ToInt32(Reflect.Get(candidate,"Rarity"))!=Convert.ToInt32(tier)) continue; IEnumerable types=Reflect.Get(candidate,"ItemTypes") as IEnumerable; List<string> names=types==null?new List<string>():types.Cast<object>().Select(Convert.ToString).ToList(); if(names.Count==0||names.Contains(itemTypeName)){augment=candidate;break;} }
                 if(augment==null) throw new InvalidOperationException("No standard augment recipe for recorded modifications");
                 // Each augmented effect pays the standard augment cost once per credit.
                 foreach(object cost in (IEnumerable)Reflect.Get(augment,"Cost")) AddCredit(totals,cost,"Item","Amount",checked(summary.AugmentedEffects*settings.RerollCreditsPerMarkedEffect));
