@@ -85,7 +85,7 @@ namespace JalleRix.EpicLootSalvageRecycler
             // check.
             foreach(object resource in (IEnumerable)Reflect.Get(recipe,"m_resources")){ if(resource==null) throw new InvalidOperationException("Null recipe requirement for "+name); object material=Reflect.Get(resource,"m_resItem"); for(int q=1;q<=quality;q++){ int amount=Convert.ToInt32(RequireMethod(resource.GetType(),"GetAmount",typeof(int)).Invoke(resource,new object[]{q})); if(amount<0)throw new InvalidOperationException("Negative recipe amount for "+name); if(amount==0)continue; if(material==null)throw new InvalidOperationException("Missing recipe material for "+name); Add(totals,Convert.ToString(Reflect.Get(material,"name")),amount);} }
             if((bool)isMagic.Invoke(null,new[]{item})){
-                object tier=rarity.Invoke(null,new[]{item}); var costsObj=RefundCostScope.ReadNative(()=>enchantCost.Invoke(null,new object[]{item,tier})); IEnumerable costs=costsObj as IEnumerable; if(costs==null)throw new InvalidOperationException("No enchant recipe for "+name+" at "+tier);
+                object tier=rarity.Invoke(null,new[]{item}); IEnumerable costs=RefundCostScope.ReadNative(()=>enchantCost.Invoke(null,new object[]{item,tier})) as IEnumerable; if(costs==null)throw new InvalidOperationException("No enchant recipe for "+name+" at "+tier);
                 // Enchant costs count once here, and BuildProducts applies the multiplier later.
                 foreach(object c in costs){int a=Convert.ToInt32(Reflect.Get(c,"Amount")); if(a<0)throw new InvalidOperationException("Negative enchant amount for "+name); Add(totals,Convert.ToString(Reflect.Get(c,"Item")),a);}
                 AddModificationCredits(item,tier,settings,totals);
