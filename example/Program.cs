@@ -41,13 +41,10 @@ public static class Host
     static T Load<T>() where T : BaseUnityPlugin, new()
     {
         var meta = typeof(T).GetCustomAttribute<BepInPlugin>();
-        var info = new PluginInfo { Metadata = meta };
-        Chainloader.PluginInfos[meta.GUID] = info;
+        Chainloader.PluginInfos[meta.GUID] = new PluginInfo();
         var holder = new GameObject(meta.Name);
         loaded.Add(holder);
-        T plugin = holder.AddComponent<T>();
-        info.Instance = plugin;
-        return plugin;
+        return holder.AddComponent<T>();
     }
 
     /// <summary>Destroys the plug-ins, which runs their OnDestroy.</summary>

@@ -9,7 +9,7 @@ using EpicLoot_UnityLib;
 
 namespace EpicLoot
 {
-    public enum ItemRarity { Magic, Rare, Epic, Legendary, Mythic }
+    public enum ItemRarity { Magic, Rare }
 
     public class MagicItem
     {

@@ -23,11 +23,7 @@ namespace BepInEx
         public BepInDependency(string guid, string minimumVersion) { }
     }
 
-    public sealed class PluginInfo
-    {
-        public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
-    }
+    public sealed class PluginInfo { }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {

@@ -9,7 +9,7 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Trophy, Misc }
+        public enum ItemType { Material, Consumable, OneHandedWeapon, Shield, Helmet }
 
         public int m_stack = 1;
         public int m_quality = 1;

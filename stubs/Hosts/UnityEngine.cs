@@ -64,7 +64,5 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 }
